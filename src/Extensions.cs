@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace Shared.Extensions
+{
+    public static class EnumerableExtensions
+    {
+        public static string ToArrayString<T>(this IEnumerable<T> items) => "[" + string.Join(", ", items) + "]";
+    }
+}
