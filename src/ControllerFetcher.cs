@@ -21,7 +21,7 @@ using Shared.Http.Exceptions;
 
 namespace Shared.Client.Logic.Components.Controller
 {
-    public class ControllerFetcher : Components.Controller.IControllerFetcher
+    public class ControllerFetcher : IControllerFetcher
     {
         private IRestFetcher _fetcher;
         private string _hostname;
@@ -460,7 +460,7 @@ namespace Shared.Client.Logic.Components.Controller
                 var uri = UriProviderNames + Uri.EscapeDataString(name);
                 return Request<Controller.Contracts.ProviderNameObject, object?>(GET + uri, null);
             }
-            catch (Shared.Http.Exceptions.HttpNotFoundException)
+            catch (HttpNotFoundException)
             {
                 return null;
             }
@@ -475,7 +475,7 @@ namespace Shared.Client.Logic.Components.Controller
                 var uri = UriProviderNamesId + Uri.EscapeDataString(id.ToString());
                 return Request<Controller.Contracts.ProviderNameObject, object?>(GET + uri, null);
             }
-            catch (Exception ex) when (ex is Shared.Http.Exceptions.HttpNotFoundException || ex is System.IO.IOException)
+            catch (Exception ex) when (ex is HttpNotFoundException || ex is System.IO.IOException)
             {
                 return null;
             }
@@ -489,7 +489,7 @@ namespace Shared.Client.Logic.Components.Controller
             // For example, scripts "a b" and "c" give "?name=a+b&name=c", because
             // WebUtility.UrlEncode turns spaces into '+'. An empty list gives "?name=".
             var location = $"{GET}{UriDeviceScriptsDownload}?name={String.Join("&name=", scriptsToDownload.Select(WebUtility.UrlEncode))}";
-            var result = Request<Controller.Contracts.DeviceScriptFilesContract, object>(location, (object?)null, authorizationHeader);
+            var result = Request<Controller.Contracts.DeviceScriptFilesContract, object>(location, null, authorizationHeader);
             return result.Data;
         }
 
