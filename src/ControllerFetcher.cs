@@ -117,9 +117,9 @@ namespace Shared.Client.Logic.Components.Controller
         /// Base64 grows the UTF-8 JSON by 4/3. For example, 300 bytes become 400 characters, or 407
         /// with the "Bearer " prefix.
         /// </summary>
-        private static string CreateAuthorizationBearer(AuthTokenContract claimsTokenContract)
+        private static string CreateAuthorizationBearer(AuthTokenContract authTokenContract)
         {
-            var authTokenContractBytes = JsonSerializer.SerializeToUtf8Bytes(claimsTokenContract);
+            var authTokenContractBytes = JsonSerializer.SerializeToUtf8Bytes(authTokenContract);
             return "Bearer " + Convert.ToBase64String(authTokenContractBytes);
         }
 
@@ -207,8 +207,8 @@ namespace Shared.Client.Logic.Components.Controller
         /// </summary>
         private bool IsVerifiedDnsNamesJwtsContainControllerHostname(List<string> verifiedDnsNamesJwts)
         {
-            var controllerUrlSha256Hash = Crypto.ComputeSha256Hash(_hostname);
-            Log.Debug($"Validating Verified DNS Names JWTs for Controller Hostname. Hostname: {_hostname}, Hash: {controllerUrlSha256Hash}");
+            var controllerHostnameSha256Hash = Crypto.ComputeSha256Hash(_hostname);
+            Log.Debug($"Validating Verified DNS Names JWTs for Controller Hostname. Hostname: {_hostname}, Hash: {controllerHostnameSha256Hash}");
             foreach (var verifiedDnsNamesJwt in verifiedDnsNamesJwts)
             {
                 var (parsedVerifiedDnsNamesJwt, testKeyVerified) = VerifyAndParseVerifiedDnsNamesJwt(verifiedDnsNamesJwt);
@@ -228,7 +228,7 @@ namespace Shared.Client.Logic.Components.Controller
                     {
                         return true;
                     }
-                    else if (parsedVerifiedDnsNamesJwt.Hashes.Contains(controllerUrlSha256Hash))
+                    else if (parsedVerifiedDnsNamesJwt.Hashes.Contains(controllerHostnameSha256Hash))
                     {
                         return true;
                     }
@@ -404,8 +404,8 @@ namespace Shared.Client.Logic.Components.Controller
             // Going through RequestAuthenticationResponse applies the script and hostname
             // filtering, but only the claims token is returned and the rest of the authentication
             // data is discarded.
-            var authenticationResponseContract = RequestAuthenticationResponse(otpContract, authorizationHeader, UriOtpAuthentication, info.Timeout);
-            return authenticationResponseContract.ClaimsToken;
+            var authenticationData = RequestAuthenticationResponse(otpContract, authorizationHeader, UriOtpAuthentication, info.Timeout);
+            return authenticationData.ClaimsToken;
         }
 
         public ClaimsToken GetEnterPasswordClaimsToken(ClaimsToken claimsToken, EnterPasswordInfo info)
@@ -421,8 +421,8 @@ namespace Shared.Client.Logic.Components.Controller
                 Password = info.Password,
                 ProviderId = info.RemedyProperties.ProviderId != Guid.Empty ? info.RemedyProperties.ProviderId.ToString() : null,
             };
-            var authenticationResponseContract = RequestAuthenticationResponse(enterPasswordContract, authorizationHeader, UriEnterPassword);
-            return authenticationResponseContract.ClaimsToken;
+            var authenticationData = RequestAuthenticationResponse(enterPasswordContract, authorizationHeader, UriEnterPassword);
+            return authenticationData.ClaimsToken;
         }
 
         public string SignVpnCertificate(ClaimsToken claimsToken, string publicKey)
